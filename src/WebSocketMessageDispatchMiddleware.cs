@@ -95,49 +95,55 @@ namespace assistant.host {
                     on_client_connected.Invoke(msg_dispatcher, new object[] { clientId, client});
                 }
 
-                while (true)
+                try
                 {
-                    if (ct.IsCancellationRequested)
-                        break;
-
-                    var response = new ArraySegment<byte>(new byte[8192]);
-                    byte[] bytes = null;
-                    WebSocketMessageType msg_type;
-
-                    using (var ms = new MemoryStream())
+                    while (true)
                     {
-                        WebSocketReceiveResult result;
-                        do
-                        {
-                            ct.ThrowIfCancellationRequested();
-                            result = await client.ReceiveAsync(response, ct);
-                            ms.Write(response.Array, response.Offset, result.Count);
-                        }
-                        while (!result.EndOfMessage);
-
-                        msg_type = result.MessageType;
-                        bytes = ms.ToArray();
-                    }
-
-                    if (bytes == null || bytes.Length == 0)
-                    {
-                        if (client.State == WebSocketState.Open)
-                            continue;
-                        else
+                        if (ct.IsCancellationRequested)
                             break;
+
+                        var response = new ArraySegment<byte>(new byte[8192]);
+                        byte[] bytes = null;
+                        WebSocketMessageType msg_type;
+
+                        using (var ms = new MemoryStream())
+                        {
+                            WebSocketReceiveResult result;
+                            do
+                            {
+                                ct.ThrowIfCancellationRequested();
+                                result = await client.ReceiveAsync(response, ct);
+                                ms.Write(response.Array, response.Offset, result.Count);
+                            }
+                            while (!result.EndOfMessage);
+
+                            msg_type = result.MessageType;
+                            bytes = ms.ToArray();
+                        }
+
+                        if (bytes == null || bytes.Length == 0)
+                        {
+                            if (client.State == WebSocketState.Open)
+                                continue;
+                            else
+                                break;
+                        }
+
+                        if (msg_dispatcher != null && on_client_message != null)
+                            msg_queue.Add(new Message() { clientId = clientId, content = bytes, msgType = msg_type});
                     }
 
-                    msg_queue.Add(new Message() { clientId = clientId, content = bytes, msgType = msg_type});
+                    await client.CloseAsync(WebSocketCloseStatus.NormalClosure, "Closing", ct);
                 }
-
-                await client.CloseAsync(WebSocketCloseStatus.NormalClosure, "Closing", ct);
-
-                if (msg_dispatcher != null && on_client_disconnected != null)
+                finally
                 {
-                    on_client_disconnected.Invoke(msg_dispatcher, new object[] { clientId});
-                }
+                    if (msg_dispatcher != null && on_client_disconnected != null)
+                    {
+                        on_client_disconnected.Invoke(msg_dispatcher, new object[] { clientId});
+                    }
 
-                client.Dispose();
+                    client.Dispose();
+                }
             }
         }        
     }

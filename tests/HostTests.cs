@@ -46,6 +46,8 @@ namespace assistant.host.Tests {
         {
             string plugins = AppContext.BaseDirectory.Replace(Path.Combine("tests", "bin"), Path.Combine("stubs", "Business.Plugin", "bin"));
             TestServer server = await Start("--plugins", plugins);
+            var log = new StringWriter();
+            Console.SetOut(log);
             WebSocket a = await server.CreateWebSocketClient().ConnectAsync(new Uri("ws://localhost/"), CancellationToken.None);
             WebSocket b = await server.CreateWebSocketClient().ConnectAsync(new Uri("ws://localhost/"), CancellationToken.None);
 
@@ -56,6 +58,11 @@ namespace assistant.host.Tests {
 
             Assert.Equal("Text hello", await Receive(a));
             Assert.Equal("Binary other", await Receive(b));
+
+            b.Abort();
+            for (int i = 0; i < 100 && !log.ToString().Contains("disconnected"); i++)
+                await Task.Delay(100);
+            Assert.Contains("disconnected", log.ToString());
 
             await a.CloseAsync(WebSocketCloseStatus.NormalClosure, "bye", CancellationToken.None);
             Assert.Equal(WebSocketCloseStatus.NormalClosure, a.CloseStatus);
