@@ -58,7 +58,7 @@ namespace assistant.host {
                 .Any()).FirstOrDefault();
             }
 
-            Task.Run(new Action(MessageDispatchHandler));
+            Task.Run(MessageDispatchHandler);
         }
 
         void MessageDispatchHandler()
