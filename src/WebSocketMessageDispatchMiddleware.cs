@@ -102,7 +102,7 @@ namespace assistant.host {
                         if (ct.IsCancellationRequested)
                             break;
 
-                        var response = new ArraySegment<byte>(new byte[8192]);
+                        var buffer = new ArraySegment<byte>(new byte[8192]);
                         byte[] bytes = null;
                         WebSocketMessageType msg_type;
 
@@ -112,8 +112,8 @@ namespace assistant.host {
                             do
                             {
                                 ct.ThrowIfCancellationRequested();
-                                result = await client.ReceiveAsync(response, ct);
-                                ms.Write(response.Array, response.Offset, result.Count);
+                                result = await client.ReceiveAsync(buffer, ct);
+                                ms.Write(buffer.Array, buffer.Offset, result.Count);
                             }
                             while (!result.EndOfMessage);
 
